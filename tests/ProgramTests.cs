@@ -74,7 +74,7 @@ namespace EncryptionTests
             Run.Clip(Path.Combine(source, "clip.mp4"));
             File.WriteAllText(Path.Combine(source, "other.avi"), "");
 
-            var result = Run.Program(folder, "\"" + source + "\\\"\r\n\"" + destination + "\\\"\r\n\"" + Run.Ffmpeg + "\"\r\n\"\\clip.mp4\"");
+            var result = Run.Program(folder, "\"" + source + "\\\"\r\n\"" + destination + "\\\"\r\n\"" + Run.Ffmpeg + "\"\r\n\"\\clip.mp4\"\r\n");
 
             Assert.Equal("clip.mp4\n", result.Item2);
             Assert.Equal(new[] { "clip.mp4" }, Directory.GetDirectories(destination).Select(Path.GetFileName));

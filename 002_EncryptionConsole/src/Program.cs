@@ -47,8 +47,8 @@ namespace EncryptionConsole
         {
             var paramsConfigContent = File.ReadAllText("params.config");
             // Every line of the file replaces the command-line arguments, so args passed to Main
-            // are ignored.
-            var paramsLines = paramsConfigContent.Split('\n');
+            // are ignored. Trailing line breaks are trimmed first, so they add no empty last line.
+            var paramsLines = paramsConfigContent.TrimEnd().Split('\n');
 
             return paramsLines;
         }

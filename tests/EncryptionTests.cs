@@ -88,7 +88,7 @@ namespace EncryptionTests
             e.CreateKeyFiles(folder);
             e.CreateKeyFiles(longFolder);
 
-            foreach (var pair in new[] { Tuple.Create(folder, 50), Tuple.Create(longFolder, 260 - 210 - 4) })
+            foreach (var pair in new[] { Tuple.Create(folder, 50), Tuple.Create(longFolder, 260 - 210 - 6) })
             {
                 var keys = Directory.GetFiles(pair.Item1, "*.key");
                 Assert.Equal(15, keys.Length);

@@ -84,7 +84,7 @@ namespace EncryptionLibs
                 var folderLength = folder.Length;
                 // Keeps the key file path under the 260-character path limit: folder, a separator,
                 // the random name and ".key". Any room above 55 is capped to a 50-letter name.
-                var maxStringlengthOfRandomString = 260 - folderLength - 4;
+                var maxStringlengthOfRandomString = 260 - folderLength - 6;
                 if (maxStringlengthOfRandomString > 55)
                     maxStringlengthOfRandomString = 50;
 
@@ -236,9 +236,8 @@ namespace EncryptionLibs
         {
             try
             {
-                // Only creates the empty marker file, and the returned stream is not disposed
-                // here.
-                File.Create(filePath + @"\" + fileName);
+                // Only creates the empty marker file; the returned stream is closed at once.
+                File.Create(filePath + @"\" + fileName).Close();
             }
             catch (Exception e)
             {
@@ -308,14 +307,17 @@ namespace EncryptionLibs
                 // Closing stdin right away means the encoder never waits for console input.
                 p.StandardInput.Close();
                 p.WaitForExit();
-                // Runs only after the encoder exits, so key rotation stops once encoding ends. If
-                // Start or WaitForExit throws, this line is skipped and the timer keeps firing
-                // until a later run disposes it.
-                EndKeyFileUpdation();
+                p.Close();
             }
             catch (Exception e)
             {
                 log.Error("Error " + e);
+            }
+            finally
+            {
+                // Runs once the encoder exits, or once starting it fails, so key rotation stops
+                // when encoding ends either way.
+                EndKeyFileUpdation();
             }
         }
 

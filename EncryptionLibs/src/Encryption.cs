@@ -44,7 +44,7 @@ namespace EncryptionLibs
             }
         }
         private int NumberOfEncryptionFiles = 15;
-        private string[] FileName = new string[15];
+        private string[] KeyFileNames = new string[15];
         
         private string[] AuthString = new string[15];
 
@@ -88,17 +88,17 @@ namespace EncryptionLibs
                 if (maxStringlengthOfRandomString > 55)
                     maxStringlengthOfRandomString = 50;
 
-                for (int i = 0; i < FileName.Length; i++)
+                for (int i = 0; i < KeyFileNames.Length; i++)
                 {
-                    FileName[i] = RandomNameString(maxStringlengthOfRandomString) + ".key";
-                    var KeyFilePath = folder + @"\" + FileName[i];
-                    var strg = RandomKeyString();
+                    KeyFileNames[i] = RandomNameString(maxStringlengthOfRandomString) + ".key";
+                    var keyFilePath = folder + @"\" + KeyFileNames[i];
+                    var keyString = RandomKeyString();
 
                     // Append mode means that if a random name collides with an existing file, the
                     // new key is added to its old contents.
-                    using (var file = new System.IO.StreamWriter(KeyFilePath, true))
+                    using (var file = new System.IO.StreamWriter(keyFilePath, true))
                     {
-                        file.Write(strg);
+                        file.Write(keyString);
                         file.Close();
                     }
                 }
@@ -128,8 +128,8 @@ namespace EncryptionLibs
                     // The first line is the key URI written into the playlist and the second is
                     // the local file the encoder reads the key from. Both start with the first
                     // generated key.
-                    file.WriteLine("http://localhost:8080/" + FileName[0]);
-                    file.Write(path + @"\" + FileName[0]);
+                    file.WriteLine("http://localhost:8080/" + KeyFileNames[0]);
+                    file.Write(path + @"\" + KeyFileNames[0]);
                     file.Close();
 
                 }
@@ -150,30 +150,30 @@ namespace EncryptionLibs
                 string keyInfoPath = "";
                 // Trailing and leading separators are stripped so the join yields exactly one
                 // backslash between folder and file.
-                FileInfo dir = new FileInfo(PathWithoutTrailingSlash(sourceFolder) + @"\" + PathWithoutLeadingSlash(fileName));
-                var nameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(dir.Name);
-                var inputFilePath = sourceFolder + @"\" + dir.Name;
+                FileInfo file = new FileInfo(PathWithoutTrailingSlash(sourceFolder) + @"\" + PathWithoutLeadingSlash(fileName));
+                var nameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(file.Name);
+                var inputFilePath = sourceFolder + @"\" + file.Name;
                 // Each video gets its own output folder named after the full file name, extension
                 // included, holding the playlist, its segments and its keys.
-                var outputFilePath = destinationFolder + @"\" + dir.Name + @"\" + dir.Name + @".m3u8";
+                var outputFilePath = destinationFolder + @"\" + file.Name + @"\" + file.Name + @".m3u8";
                 if (IsMediaFile(inputFilePath))
                 {
                     /* Create destination directory */
-                    DirectoryInfo outputDirectory = Directory.CreateDirectory(destinationFolder + @"\" + dir.Name);
+                    DirectoryInfo outputDirectory = Directory.CreateDirectory(destinationFolder + @"\" + file.Name);
                     /* Create Key File */
-                    CreateKeyFiles(destinationFolder + @"\" + dir.Name);
+                    CreateKeyFiles(destinationFolder + @"\" + file.Name);
                     /* Create KeyInfoFile */
-                    keyInfoPath = CreateKeyInfoFile(destinationFolder + @"\" + dir.Name);
+                    keyInfoPath = CreateKeyInfoFile(destinationFolder + @"\" + file.Name);
                     /* In hidden Mode Execute Encryption Command */
 
                     RunEncryptionCommandInHiddenMode(inputFilePath, outputFilePath, keyInfoPath);
                     /* Create ".Aipvideo" file in the destination folder*/
-                    CreateStartFile(destinationFolder + @"\" + dir.Name, dir.Name + ".aipvideo");
-                    Console.WriteLine(dir.Name);
+                    CreateStartFile(destinationFolder + @"\" + file.Name, file.Name + ".aipvideo");
+                    Console.WriteLine(file.Name);
                 }
                 else
                 {
-                    Console.WriteLine(dir.Name + " This is not a video File");
+                    Console.WriteLine(file.Name + " This is not a video File");
                 }
             }
             catch (Exception e)
@@ -264,13 +264,13 @@ namespace EncryptionLibs
             // Expects the two-line layout written by CreateKeyInfoFile: a key URI, then the local
             // key file path. The second line is needed to find the folder the key files live in.
             string[] breakText = text.Split('\n');
-            // Picks among the names held in FileName, so it only refers to key files made by the
-            // last CreateKeyFiles call on this instance.
-            int num = random.Next(0, NumberOfEncryptionFiles);
+            // Picks among the names held in KeyFileNames, so it only refers to key files made by
+            // the last CreateKeyFiles call on this instance.
+            int keyIndex = random.Next(0, NumberOfEncryptionFiles);
             var parentDir = new DirectoryInfo(breakText[1]).Parent.FullName;
             var newText = "";
-            newText += "http://localhost:8080/" + FileName[num] + "\n";
-            newText += parentDir + @"\" + FileName[num];
+            newText += "http://localhost:8080/" + KeyFileNames[keyIndex] + "\n";
+            newText += parentDir + @"\" + KeyFileNames[keyIndex];
             return newText;
         }
         public void RunEncryptionCommandInHiddenMode(string inputFileName, string outputFileName, string keyInfoFilePath)

@@ -48,9 +48,7 @@ namespace EncryptionConsole
             var paramsConfigContent = File.ReadAllText("params.config");
             // Every line of the file replaces the command-line arguments, so args passed to Main
             // are ignored. Trailing line breaks are trimmed first, so they add no empty last line.
-            var paramsLines = paramsConfigContent.TrimEnd().Split('\n');
-
-            return paramsLines;
+            return paramsConfigContent.TrimEnd().Split('\n');
         }
 
         public static void SetEncryptionParameters(string[] args, bool isEncryptFile, ref string ffmpegPath, ref string sourceFolder, ref string destinationFolder, 
@@ -69,8 +67,7 @@ namespace EncryptionConsole
             // Only one trailing backslash is removed: "C:\out\\" becomes "C:\out\".
             if(path.EndsWith("\\"))
             {
-                var pathWithoutTraillingSlash = path.Substring(0, path.Length - 1);
-                return pathWithoutTraillingSlash;
+                return path.Substring(0, path.Length - 1);
             }
             else
             {
@@ -82,8 +79,7 @@ namespace EncryptionConsole
         {
             if (path.StartsWith("\\"))
             {
-                var pathWithoutLeadingSlash = path.Substring(1);
-                return pathWithoutLeadingSlash;
+                return path.Substring(1);
             }
             else
             {

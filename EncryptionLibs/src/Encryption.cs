@@ -151,7 +151,6 @@ namespace EncryptionLibs
                 // Trailing and leading separators are stripped so the join yields exactly one
                 // backslash between folder and file.
                 FileInfo file = new FileInfo(PathWithoutTrailingSlash(sourceFolder) + @"\" + PathWithoutLeadingSlash(fileName));
-                var nameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(file.Name);
                 var inputFilePath = sourceFolder + @"\" + file.Name;
                 // Each video gets its own output folder named after the full file name, extension
                 // included, holding the playlist, its segments and its keys.
@@ -159,7 +158,7 @@ namespace EncryptionLibs
                 if (IsMediaFile(inputFilePath))
                 {
                     /* Create destination directory */
-                    DirectoryInfo outputDirectory = Directory.CreateDirectory(destinationFolder + @"\" + file.Name);
+                    Directory.CreateDirectory(destinationFolder + @"\" + file.Name);
                     /* Create Key File */
                     CreateKeyFiles(destinationFolder + @"\" + file.Name);
                     /* Create KeyInfoFile */
@@ -194,13 +193,12 @@ namespace EncryptionLibs
                 foreach (FileInfo fi in files)
                 {
                     string keyInfoPath = "";
-                    var nameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(fi.Name);
                     var inputFilePath = input + @"\" + fi.Name;
                     var outputFilePath = output + @"\" + fi.Name + @"\" + fi.Name + @".m3u8";
                     if (IsMediaFile(inputFilePath))
                     {
                         /* Create destination directory */
-                        DirectoryInfo outputDirectory = Directory.CreateDirectory(output + @"\" + fi.Name);
+                        Directory.CreateDirectory(output + @"\" + fi.Name);
                         /* Create Key File */
                         CreateKeyFiles(output + @"\" + fi.Name);
                         /* Create KeyInfoFile */
@@ -222,7 +220,7 @@ namespace EncryptionLibs
                 foreach (DirectoryInfo diSourceSubDir in dirs)
                 {
                     string name = diSourceSubDir.Name;
-                    DirectoryInfo nextTargetSubDir = Directory.CreateDirectory(output + @"\" + name);
+                    Directory.CreateDirectory(output + @"\" + name);
 
                     DirectoryEncryptionProcess(input + @"\" + name, output + @"\" + name, KeyInfoFilePath);
                 }
@@ -355,8 +353,7 @@ namespace EncryptionLibs
             {
                 log.Error("Error " + e);
             }
-            var finalString = new string(chars);
-            return finalString;
+            return new string(chars);
         }
         private static int SecureNext(int maxValue)
         {
@@ -375,11 +372,8 @@ namespace EncryptionLibs
         }
         public string RandomString()
         {
-            int num = random.Next(10, 1000);
-            var s = num.ToString();
-
-            var ascii = ToHexString(s);
-            return ascii;
+            int number = random.Next(10, 1000);
+            return ToHexString(number.ToString());
         }
         public void StartKeyFileUpdation(string path)
         {
@@ -426,15 +420,13 @@ namespace EncryptionLibs
             {
                 chars[i] = ValidCharacters[random.Next(ValidCharacters.Length)];
             }
-            var finalString = new string(chars);
-            return finalString;
+            return new string(chars);
         }
         public string PathWithoutTrailingSlash(string path)
         {
             if(path.EndsWith("\\"))
             {
-                var newPath = path.Substring(0, (path.Length - 1));
-                return newPath;
+                return path.Substring(0, (path.Length - 1));
             }
             return path;
         }
@@ -443,8 +435,7 @@ namespace EncryptionLibs
             
             if(path.StartsWith("\\"))
             {
-                var newPath = path.Substring(1);
-                return newPath;
+                return path.Substring(1);
             }
             return path;
         }

@@ -43,10 +43,10 @@ namespace EncryptionLibs
                 return false;
             }
         }
-        private int NumberOfEncryptionFiles = 15;
-        private string[] KeyFileNames = new string[15];
+        private const int NumberOfEncryptionFiles = 15;
+        private string[] KeyFileNames = new string[NumberOfEncryptionFiles];
         
-        private string[] AuthString = new string[15];
+        private string[] AuthString = new string[NumberOfEncryptionFiles];
 
         /// <summary>
         /// Seeded from the clock and used for the file names and for choosing the rotating key. The

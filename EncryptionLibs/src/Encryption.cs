@@ -91,12 +91,12 @@ namespace EncryptionLibs
                 for (int i = 0; i < KeyFileNames.Length; i++)
                 {
                     KeyFileNames[i] = RandomNameString(maxStringlengthOfRandomString) + ".key";
-                    var keyFilePath = folder + @"\" + KeyFileNames[i];
+                    var KeyFilePath = folder + @"\" + KeyFileNames[i];
                     var keyString = RandomKeyString();
 
                     // Append mode means that if a random name collides with an existing file, the
                     // new key is added to its old contents.
-                    using (var file = new System.IO.StreamWriter(keyFilePath, true))
+                    using (var file = new System.IO.StreamWriter(KeyFilePath, true))
                     {
                         file.Write(keyString);
                         file.Close();
